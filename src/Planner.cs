@@ -29,9 +29,13 @@ namespace CommonBootstrapper
       Model.Bootstrapper.PlanComplete += Bootstrapper_PlanComplete;
       Model.Bootstrapper.ApplyComplete += Bootstrapper_ApplyComplete;
       Model.Bootstrapper.Shutdown += Bootstrapper_Shutdown;
+      Model.Bootstrapper.DetectMsiFeature += Bootstrapper_DetectMsiFeature;
+      Model.Bootstrapper.PlanPackageBegin += Bootstrapper_PlanPackageBegin;
+      Model.Bootstrapper.PlanMsiFeature += Bootstrapper_PlanMsiFeature;
 
       RestartRequested = ApplyRestart.None;
       VersionFixTable = new Dictionary<Version, Version>();
+      PatchVersion();
     }
 
     void Bootstrapper_Shutdown(object sender, ShutdownEventArgs e)

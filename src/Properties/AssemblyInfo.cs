@@ -1,0 +1,4 @@
+using CommonBootstrapper;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+
+[assembly: BootstrapperApplication(typeof(SetupApplication))]
