@@ -82,7 +82,8 @@ namespace CommonBootstrapper
         string.Format("CHECK: Found OS ServicePackLevel {0}", level));
 
       bool complaint = SetupApplication.Model.OSVersion >= SetupApplication.Model.WindowsVersion &&
-                       !(level < SetupApplication.Model.ServicePack);
+                       !(level < SetupApplication.Model.ServicePack &&
+                         SetupApplication.Model.OSVersion == SetupApplication.Model.WindowsVersion);
       if(!complaint)
       {
         Model.CurrentErrorMode = Model.ErrorMode.WrongOS;

@@ -68,6 +68,7 @@ namespace Tests
     [Theory]
     [InlineData("\"VersionNT\" Value=\"6.1.0.0\"", "\"VersionNT\" Value=\"6.0.0.0\"", 1)]
     [InlineData("\"ServicePackLevel\" Value=\"1\"", "\"ServicePackLevel\" Value=\"0\"", 1)]
+    [InlineData("\"ServicePackLevel\" Value=\"1\" />", "\"ServicePackLevel\" Value=\"0\" /><Variable Name=\"VersionNT\" Value=\"6.2.0.0\" />", 0)]
     [InlineData("Version=\"2.0.0.0\">", "Version=\"2.0.0.0\" Resume=\"RebootPending\">", 2)]
     [InlineData(Core, "<RelatedBundle Id=\"{B}\" Version=\"3.0.0.0\" Relation=\"Upgrade\" Operation=\"Downgrade\" />" + Core, 3)]
     [InlineData(Core, "<Variable Name=\"VersionFixTable\" Value=\"1.0.0.0:1.1.0.0;1.5.0.0:2.0.0.0\" />"
@@ -77,7 +78,7 @@ namespace Tests
     {
       string result = Run(Bundle(from, to), "/quiet", errorMode == 5 ? "" : "EulaAccepted=1");
       Assert.Contains(string.Format("Exit code: {0} ", errorMode), result);
-      Assert.DoesNotContain("State=\"Present\"", result);
+      Assert.Equal(errorMode == 0, result.Contains("State=\"Present\""));
     }
 
     [Fact]
