@@ -81,10 +81,10 @@ namespace CommonBootstrapper
       Model.Log(LogLevel.Verbose,
         string.Format("CHECK: Found OS ServicePackLevel {0}", level));
 
-      bool complaint = SetupApplication.Model.OSVersion >= SetupApplication.Model.WindowsVersion &&
+      bool compliant = SetupApplication.Model.OSVersion >= SetupApplication.Model.WindowsVersion &&
                        !(level < SetupApplication.Model.ServicePack &&
                          SetupApplication.Model.OSVersion == SetupApplication.Model.WindowsVersion);
-      if(!complaint)
+      if(!compliant)
       {
         Model.CurrentErrorMode = Model.ErrorMode.WrongOS;
       }
