@@ -89,8 +89,7 @@ namespace CommonBootstrapper
         Model.CurrentErrorMode = Model.ErrorMode.WrongOS;
       }
 
-      var cmdlin = SetupApplication.Model.Bootstrapper.Command;
-      if(cmdlin.Resume == ResumeType.RebootPending)
+      if(SetupApplication.Model.Bootstrapper.Command.Resume == ResumeType.RebootPending)
       {
         Model.CurrentErrorMode = Model.ErrorMode.RebootPending;
       }
